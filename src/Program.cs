@@ -198,6 +198,7 @@ namespace lorrotec
 			if (File.Exists(_sourcePath)==false) return false;
 			using (ExcelPackage package = new ExcelPackage(new FileInfo(_sourcePath)))
 			{
+				package.Compatibility.IsWorksheets1Based = true;
 				int _tableIndex=0;
 				_tableIndex = getTableIndex(package,_tableName);
 
@@ -303,6 +304,7 @@ namespace lorrotec
 			if (File.Exists(_sourcePath)==false) return false;
 			using (ExcelPackage package = new ExcelPackage(new FileInfo(_sourcePath)))
 			{
+				package.Compatibility.IsWorksheets1Based = true;
 				int _tableIndex= 0;
 				// This is the same lookup that getTableIndex performs; both must stay consistent
 				// so that -headers and the full export select the same sheet.
@@ -386,6 +388,7 @@ namespace lorrotec
             List<string> fl = new List<string>();
             using (ExcelPackage package = new ExcelPackage(new FileInfo(_path)))
             {
+                package.Compatibility.IsWorksheets1Based = true;
                 for (int n = 0; n < package.Workbook.Worksheets.Count; n++)
                 {
                     string st = package.Workbook.Worksheets[n + 1].Name;
