@@ -62,10 +62,7 @@ namespace lorrotec
                             if ((n+1) != args.Length)
                             {
                                 n++;
-                                // Only the directory part of the argument is kept, so a folder
-                                // path should end with a separator; otherwise its last segment is
-                                // dropped.
-                                target_folder = Path.GetDirectoryName(args[n]);
+                                target_folder = args[n];
                             }
                         }
                         else if (args[n].ToLower()=="-tablelist") {
@@ -272,9 +269,9 @@ namespace lorrotec
                                 val = workSheet.Cells[_headerRow, n].Text.Trim();
                             }
                             // A line break inside a cell would split one record over several lines
-                            // of output, so it is turned into a space. Only "\r\n" is replaced; a
-                            // lone "\n" passes through unchanged.
+                            // of output, so it is turned into a space, whether "\r\n" or a lone "\n".
                             if (val.Contains("\r\n")) val = val.Replace("\r\n", " ");
+                            val = val.Replace("\n", " ");
 
                             // The delimiter goes between values only, so no row ends with one;
                             // values containing the delimiter are written unquoted.
@@ -362,6 +359,7 @@ namespace lorrotec
 								val = workSheet.Cells[row, col].Text.Trim();
 							}
 							if (val.Contains("\r\n")) val = val.Replace("\r\n", " ");
+							val = val.Replace("\n", " ");
 
 							if (col < endCol)
 							{

@@ -29,14 +29,14 @@ namespace lorrotec
 
         private string[] lines(string _name) { return File.ReadAllLines(path(_name)); }
 
-        // Used range B2:D4; B4:C4 merged; a second sheet "Склад".
+        // Used range B2:D4; B4:C4 merged; C3 holds a line break; a second sheet "Склад".
         private string makeXLSX()
         {
             using (ExcelPackage package = new ExcelPackage())
             {
                 ExcelWorksheet ws = package.Workbook.Worksheets.Add("Товары");
                 ws.Cells["B2"].Value = "Код"; ws.Cells["C2"].Value = "Имя"; ws.Cells["D2"].Value = "Цена";
-                ws.Cells["B3"].Value = 1; ws.Cells["C3"].Value = "Стол"; ws.Cells["D3"].Value = 12.5;
+                ws.Cells["B3"].Value = 1; ws.Cells["C3"].Value = "Стол\nбольшой"; ws.Cells["D3"].Value = 12.5;
                 ws.Cells["B4"].Value = "Группа"; ws.Cells["B4:C4"].Merge = true; ws.Cells["D4"].Value = "x";
                 package.Workbook.Worksheets.Add("Склад").Cells["A1"].Value = "остаток";
                 package.SaveAs(new FileInfo(path("goods.xlsx")));
@@ -78,11 +78,11 @@ namespace lorrotec
         {
             string source = makeXLSX();
             run(source);
-            Assert.Equal(new[] { "Код;Имя;Цена", "1;Стол;12.5", "Группа;;x" }, lines("goods.csv"));
+            Assert.Equal(new[] { "Код;Имя;Цена", "1;Стол большой;12.5", "Группа;;x" }, lines("goods.csv"));
 
             Directory.CreateDirectory(path("out"));
-            run(source, "-delimiter", "|", "-copyMerged", "-destfolder", path("out") + Path.DirectorySeparatorChar);
-            Assert.Equal(new[] { "Код|Имя|Цена", "1|Стол|12.5", "Группа|Группа|x" }, lines(Path.Combine("out", "goods.csv")));
+            run(source, "-delimiter", "|", "-copyMerged", "-destfolder", path("out"));
+            Assert.Equal(new[] { "Код|Имя|Цена", "1|Стол большой|12.5", "Группа|Группа|x" }, lines(Path.Combine("out", "goods.csv")));
 
             run(source, "-table", "Склад");
             Assert.Equal(new[] { "остаток" }, lines("goods.csv"));
@@ -93,7 +93,7 @@ namespace lorrotec
         {
             string source = makeXLSX();
             run(source, "-headers", "2");
-            Assert.Equal(new[] { "1;Стол;12.5" }, lines("goods.csv"));
+            Assert.Equal(new[] { "1;Стол большой;12.5" }, lines("goods.csv"));
             run(source, "-headers", "-1");
             Assert.Equal(new[] { "F_2;F_3;F_4" }, lines("goods.csv"));
         }
