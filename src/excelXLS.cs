@@ -13,6 +13,13 @@ namespace lorrotec
     /// </summary>
     public static class excelXLS
     {
+        private static HSSFWorkbook openXLS(string _path)
+        {
+            using (FileStream fs = new FileStream(_path, FileMode.Open, FileAccess.Read))
+            {
+                return new HSSFWorkbook(fs);
+            }
+        }
         /// <summary>
         /// Returns the names of all sheets in workbook order; Main writes them to the _tabList
         /// file.
@@ -20,13 +27,10 @@ namespace lorrotec
         public static List<string> getTabList(string _path)
         {
             List<string> tl = new List<string>();
-            using (FileStream fs = new FileStream(_path, FileMode.Open, FileAccess.Read))
+            HSSFWorkbook workbook = openXLS(_path);
+            for (int n = 0; n < workbook.NumberOfSheets; n++)
             {
-                HSSFWorkbook workbook = new HSSFWorkbook(fs);
-                for (int n = 0; n < workbook.NumberOfSheets; n++)
-                {
-                    tl.Add(workbook.GetSheetName(n));
-                }
+                tl.Add(workbook.GetSheetName(n));
             }
             return tl;
         }
@@ -42,10 +46,7 @@ namespace lorrotec
             HSSFWorkbook workbook;
             try
             {
-                using (FileStream fs = new FileStream(_sourcePath, FileMode.Open, FileAccess.Read))
-                {
-                    workbook = new HSSFWorkbook(fs);
-                }
+                workbook = openXLS(_sourcePath);
             }
             catch (Exception)
             {
