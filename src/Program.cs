@@ -202,7 +202,8 @@ namespace lorrotec
 				if (_tableIndex==0) return false;
 				workSheet = package.Workbook.Worksheets[_tableIndex];
 				// Dimension is the used range, so output starts at the first used row and column
-				// rather than at A1.
+				// rather than at A1. A sheet with no cells has no Dimension and gives an empty line.
+				if (workSheet.Dimension == null) { File.WriteAllText(_targetPath, Environment.NewLine); return true; }
 				int startRow = workSheet.Dimension.Start.Row;
 				int endRow = workSheet.Dimension.End.Row;
 				int startCol = workSheet.Dimension.Start.Column;
@@ -318,6 +319,8 @@ namespace lorrotec
 
 				if (_tableIndex==0) return false;
 				workSheet = package.Workbook.Worksheets[_tableIndex];
+				// A sheet with no cells has no Dimension and gives an empty file.
+				if (workSheet.Dimension == null) { File.WriteAllText(_targetPath, ""); return true; }
 				int startRow = workSheet.Dimension.Start.Row;
 				int endRow = workSheet.Dimension.End.Row;
 				int startCol = workSheet.Dimension.Start.Column;

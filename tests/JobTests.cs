@@ -29,7 +29,7 @@ namespace lorrotec
 
         private string[] lines(string _name) { return File.ReadAllLines(path(_name)); }
 
-        // Used range B2:D4; B4:C4 merged; C3 holds a line break; a second sheet "Склад".
+        // Used range B2:D4; B4:C4 merged; C3 holds a line break; a second sheet "Склад", a third "Пусто" with no cells.
         private string makeXLSX()
         {
             using (ExcelPackage package = new ExcelPackage())
@@ -39,6 +39,7 @@ namespace lorrotec
                 ws.Cells["B3"].Value = 1; ws.Cells["C3"].Value = "Стол\nбольшой"; ws.Cells["D3"].Value = 12.5;
                 ws.Cells["B4"].Value = "Группа"; ws.Cells["B4:C4"].Merge = true; ws.Cells["D4"].Value = "x";
                 package.Workbook.Worksheets.Add("Склад").Cells["A1"].Value = "остаток";
+                package.Workbook.Worksheets.Add("Пусто");
                 package.SaveAs(new FileInfo(path("goods.xlsx")));
             }
             return path("goods.xlsx");
@@ -86,6 +87,9 @@ namespace lorrotec
 
             run(source, "-table", "Склад");
             Assert.Equal(new[] { "остаток" }, lines("goods.csv"));
+
+            run(source, "-table", "Пусто");
+            Assert.Empty(lines("goods.csv"));
         }
 
         [Fact]
@@ -96,13 +100,15 @@ namespace lorrotec
             Assert.Equal(new[] { "1;Стол большой;12.5" }, lines("goods.csv"));
             run(source, "-headers", "-1");
             Assert.Equal(new[] { "F_2;F_3;F_4" }, lines("goods.csv"));
+            run(source, "-table", "Пусто", "-headers", "0");
+            Assert.Equal(new[] { "" }, lines("goods.csv"));
         }
 
         [Fact]
         public void TableList()
         {
             run(makeXLSX(), "-tableList");
-            Assert.Equal(new[] { "Товары;Склад;" }, lines("goods_tabList.csv"));
+            Assert.Equal(new[] { "Товары;Склад;Пусто;" }, lines("goods_tabList.csv"));
             run(makeXLS(), "-tableList");
             Assert.Equal(new[] { "Лист1;Второй;" }, lines("old_tabList.csv"));
         }
