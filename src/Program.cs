@@ -392,7 +392,6 @@ namespace lorrotec
                 package.Compatibility.IsWorksheets1Based = true;
                 for (int n = 0; n < package.Workbook.Worksheets.Count; n++)
                 {
-                    string st = package.Workbook.Worksheets[n + 1].Name;
                     fl.Add(package.Workbook.Worksheets[n + 1].Name);
                 }
             }
