@@ -96,7 +96,7 @@ namespace lorrotec
                         string _pathTableList =target_folder+Path.DirectorySeparatorChar+sourceNameOnly+"_tabList.csv";
                         List<string> s;
                         if (sourceExtension.ToLower() == ".xls") s = excelXLS.getTabList(sourcePath);
-                        else s = excelXLSX.getFieldList(sourcePath);
+                        else s = excelXLSX.getTabList(sourcePath);
                         using (StreamWriter sw = new StreamWriter(_pathTableList))
                         {
                             string _s = "";
@@ -384,18 +384,18 @@ namespace lorrotec
 		/// Returns the names of all sheets in workbook order; Main writes them to the _tabList
 		/// file.
 		/// </summary>
-		public static List<string> getFieldList(string _path)
+		public static List<string> getTabList(string _path)
         {
-            List<string> fl = new List<string>();
+            List<string> tl = new List<string>();
             using (ExcelPackage package = new ExcelPackage(new FileInfo(_path)))
             {
                 package.Compatibility.IsWorksheets1Based = true;
                 for (int n = 0; n < package.Workbook.Worksheets.Count; n++)
                 {
-                    fl.Add(package.Workbook.Worksheets[n + 1].Name);
+                    tl.Add(package.Workbook.Worksheets[n + 1].Name);
                 }
             }
-            return fl;
+            return tl;
         }
     }
 }
