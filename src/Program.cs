@@ -196,8 +196,7 @@ namespace lorrotec
 			using (ExcelPackage package = new ExcelPackage(new FileInfo(_sourcePath)))
 			{
 				package.Compatibility.IsWorksheets1Based = true;
-				int _tableIndex=0;
-				_tableIndex = getTableIndex(package,_tableName);
+				int _tableIndex = getTableIndex(package,_tableName);
 
 				if (_tableIndex==0) return false;
 				workSheet = package.Workbook.Worksheets[_tableIndex];
